@@ -2,6 +2,11 @@ using System;
 
 namespace TinySnap;
 
+/// <summary>
+/// Declaration order is the tray menu's order.
+/// </summary>
+enum CaptureMode { Region, Screen, Window, Text }
+
 static class CaptureModes
 {
     /// <summary>

@@ -17,7 +17,7 @@ sealed class GlobalHotkeys : NativeWindow, IDisposable
     /// <summary>
     /// RegisterHotKey binds to a window handle, so a hidden window is created up front.
     /// </summary>
-    public GlobalHotkeys() => CreateHandle(new CreateParams());
+    public GlobalHotkeys() => CreateHandle(new CreateParams { Caption = "" });
 
     // Returns whether the hotkey was successfully registered.
     public bool Register(int id, Keys keys)

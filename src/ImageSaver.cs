@@ -5,6 +5,8 @@ using System.Linq;
 
 namespace TinySnap;
 
+enum ImageFormatOption { Auto, Png, Jpeg }
+
 static class ImageSaver
 {
     /// <summary>
