@@ -13,7 +13,7 @@ sealed class TrayApp : ApplicationContext
     const int JpegQuality = 90;
 
     readonly Icon appIcon = Assets.AppIcon(SystemInformation.SmallIconSize);
-    readonly NotifyIcon tray = new() { Text = "TinySnap" };
+    readonly NotifyIcon tray = new() { Text = "TinySnap", BalloonTipTitle = "TinySnap" };
     readonly GlobalHotkeys hotkeys = new();
     readonly ForegroundTracker tracker = new();
     string folder = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
@@ -35,8 +35,13 @@ sealed class TrayApp : ApplicationContext
         hotkeys.Pressed += id => Capture((CaptureMode)id);
         var refused = CaptureModes.All.Where(mode => !hotkeys.Register((int)mode, HotkeyOf(mode))).Select(mode => GlobalHotkeys.Format(HotkeyOf(mode))).ToList();
         // One tip for all of them; the hotkeys that were registered work all the same.
-        if (refused.Count > 0)
-            tray.ShowBalloonTip(5000, "TinySnap", "Already in use by another program: " + string.Join(", ", refused), ToolTipIcon.Warning);
+        if (refused.Count > 0) Tip("Already in use by another program: " + string.Join(", ", refused));
+    }
+
+    void Tip(string text)
+    {
+        tray.BalloonTipText = text;
+        tray.ShowBalloonTip(5000);
     }
 
     static Keys HotkeyOf(CaptureMode mode) => mode switch
