@@ -97,16 +97,29 @@ int RegisterHotKey(Window hwnd, int id, uint32_t modifiers, uint32_t vk)
     /* Print is the only key TinySnap binds. */
     KeySym sym = vk == VK_SNAPSHOT ? XK_Print : NoSymbol;
     unsigned int mods = (modifiers & MOD_SHIFT ? ShiftMask : 0) | (modifiers & MOD_CONTROL ? ControlMask : 0) | (modifiers & MOD_ALT ? Mod1Mask : 0);
-    if (!begin()) return 0;
-    KeyCode code = sym == NoSymbol ? 0 : XKeysymToKeycode(dpy, sym);
+    int first = count, min, max, per;
+    if (sym == NoSymbol || !begin()) return 0;
+    /* The keymap may give the key more than one code, and a key press may come from any of them. */
+    XDisplayKeycodes(dpy, &min, &max);
+    KeySym *map = XGetKeyboardMapping(dpy, min, max - min + 1, &per);
+    for (int code = min; code <= max && count < 64; code++)
+        for (int i = 0; i < per; i++)
+            if (map[(code - min) * per + i] == sym)
+            {
+                hotkeys[count++] = (struct hotkey){ hwnd, id, code, mods };
+                break;
+            }
+    XFree(map);
     /* As on Windows, a combination already registered in this process is refused too. */
-    for (int i = 0; i < count; i++)
-        if (hotkeys[i].code == code && hotkeys[i].mods == mods) code = 0;
-    if (!code || count == 64) return end(0);
-    XGrabKey(dpy, code, mods, DefaultRootWindow(dpy), False, GrabModeAsync, GrabModeAsync);
-    if (!succeeded()) return end(0);
-    hotkeys[count++] = (struct hotkey){ hwnd, id, code, mods };
-    return end(1);
+    for (int i = first; i < count; i++)
+        for (int j = 0; j < first; j++)
+            if (hotkeys[j].code == hotkeys[i].code && hotkeys[j].mods == mods) failed = 1;
+    for (int i = first; i < count && !failed; i++) XGrabKey(dpy, hotkeys[i].code, mods, DefaultRootWindow(dpy), False, GrabModeAsync, GrabModeAsync);
+    if (succeeded() && count > first) return end(1);
+    /* The codes grabbed before a refusal are released with the rest. */
+    for (int i = first; i < count; i++) XUngrabKey(dpy, hotkeys[i].code, mods, DefaultRootWindow(dpy));
+    count = first;
+    return end(0);
 }
 
 int UnregisterHotKey(Window hwnd, int id)
@@ -135,7 +148,9 @@ Window GetForegroundWindow(void)
 int SetForegroundWindow(Window hwnd)
 {
     if (!begin()) return 0;
-    XSetInputFocus(dpy, hwnd, RevertToParent, CurrentTime);
+    /* Once the window goes, the keys follow the pointer again; with no focus at all, X would
+     * deliver no keys, and the hotkeys would be dead. */
+    XSetInputFocus(dpy, hwnd, RevertToPointerRoot, CurrentTime);
     return end(succeeded());
 }
 

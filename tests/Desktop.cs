@@ -35,14 +35,12 @@ sealed class User : IDisposable
     public bool Done => steps.Count == 0;
 
     /// <summary>
-    /// Types the path over the suggested name, which has the focus, and presses Save.
+    /// Types the path over the suggested name, ImageSaver.UniquePath's, and presses Save.
     /// </summary>
-    public static Func<Form, bool> Save(string path, Action<string> suggested = null) => form =>
+    public static Func<Form, bool> Save(string path) => form =>
     {
         if (form.Text != "Save As") return false;
-        var name = Controls(form).OfType<ComboBox>().Single(box => box.Focused);
-        suggested?.Invoke(name.Text);
-        name.Text = path;
+        Controls(form).OfType<ComboBox>().Single(box => box.Text.StartsWith("Screenshot ")).Text = path;
         form.AcceptButton.PerformClick();
         return true;
     };

@@ -47,6 +47,8 @@ public sealed class ImageSaverTests
     public void UniquePathNumbersANameThatIsTaken()
     {
         var folder = Desktop.TempFolder();
+        // Both names within one second: the name has no finer part.
+        while (DateTime.Now.Millisecond > 500) System.Threading.Thread.Sleep(10);
         var first = ImageSaver.UniquePath(folder, ".png");
         File.WriteAllBytes(first, new byte[0]);
 

@@ -52,15 +52,13 @@ public sealed class TrayAppTests : IDisposable
     public void WholeScreenFromItsHotkeySavesTheMonitorUnderTheCursor()
     {
         Start();
-        string suggested = null;
         var path = Path.Combine(folder, "screen.png");
-        using var user = new User(User.Save(path, name => suggested = name));
+        using var user = new User(User.Save(path));
 
         Xdotool("key ctrl+Print");
 
         Assert.True(PumpUntil(() => user.Done));
         Assert.Equal(Screen.PrimaryScreen.Bounds.Size, ImageSize(path));
-        Assert.StartsWith("Screenshot ", suggested);
     }
 
     [Fact]
