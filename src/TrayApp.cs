@@ -85,9 +85,18 @@ sealed class TrayApp : ApplicationContext
             if (selection.Width <= 0 || selection.Height <= 0) return;
 
             using var image = screen.Clone(selection, screen.PixelFormat);
-            if (!extractText) Save(image);
+            if (extractText) CopyText(image);
+            else Save(image);
         }
         finally { capturing = false; }
+    }
+
+    void CopyText(Bitmap image)
+    {
+        var text = TextRecognizer.Recognize(image);
+        // The clipboard keeps what it had when no text comes back.
+        if (text.Length == 0) Tip("No text was found in the selection.");
+        else Clipboard.SetText(text);
     }
 
     void Save(Bitmap image)

@@ -77,6 +77,12 @@ static void *wait_for_keys(void *unused)
     {
         poll(&connection, 1, 100);
         if (!begin()) continue;
+        /* Windows hands hotkeys on whatever has the focus, but X drops every key while nothing
+         * has it, as Mono's driver leaves it when no window manager gives the focus on. */
+        Window focus;
+        int revert;
+        XGetInputFocus(dpy, &focus, &revert);
+        if (focus == None && count > 0) XSetInputFocus(dpy, PointerRoot, RevertToPointerRoot, CurrentTime);
         while (XPending(dpy))
         {
             XEvent event;

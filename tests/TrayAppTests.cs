@@ -86,6 +86,43 @@ public sealed class TrayAppTests : IDisposable
     }
 
     [Fact]
+    public void TextFromTheMenuPutsTheWordsInTheSelectionOnTheClipboard()
+    {
+        using var window = new Form { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(100, 100, 700, 150), BackColor = Color.White };
+        var words = new Label { Text = "Snap these words", Font = new Font(FontFamily.GenericSansSerif, 36), AutoSize = true, Location = new Point(30, 30) };
+        var painted = false;
+        words.Paint += (_, _) => painted = true;
+        window.Controls.Add(words);
+        window.Show();
+        Assert.True(PumpUntil(() => painted));
+        Start();
+        using var user = new User(User.On<CaptureOverlay>(overlay => { Click(overlay, MouseButtons.Left, 110, 110); Click(overlay, MouseButtons.Left, 780, 240); }));
+
+        ClickMenu(app, "Text");
+
+        Assert.Equal("Snap these words", Clipboard.GetText());
+    }
+
+    [Fact]
+    public void TextOfABlankRegionAfterTShowsATipAndLeavesTheClipboardAlone()
+    {
+        var tray = Tray(Start());
+        Clipboard.SetText("before");
+        using var user = new User(User.On<CaptureOverlay>(overlay =>
+        {
+            Raise(overlay, "OnKeyDown", new KeyEventArgs(Keys.T));
+            Click(overlay, MouseButtons.Left, 900, 300);
+            Click(overlay, MouseButtons.Left, 1000, 400);
+        }));
+
+        ClickMenu(app, "Region");
+
+        Assert.True(user.Done);
+        Assert.Contains("No text", tray.BalloonTipText);
+        Assert.Equal("before", Clipboard.GetText());
+    }
+
+    [Fact]
     public void ARefusedHotkeyIsNamedAndTheOthersStillWork()
     {
         var taken = new GlobalHotkeys();
