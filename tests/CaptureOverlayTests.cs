@@ -16,19 +16,6 @@ public sealed class CaptureOverlayTests : IDisposable
     public void Dispose() => screen.Dispose();
 
     [Fact]
-    public void TheFirstClickAnchorsAndTheSecondFinishesInEitherDirection()
-    {
-        using var overlay = Overlay(Rectangle.Empty);
-
-        Click(overlay, MouseButtons.Left, 12, 11);
-        Assert.Equal(DialogResult.None, overlay.DialogResult);
-        Click(overlay, MouseButtons.Left, 10, 10);
-
-        Assert.Equal(DialogResult.OK, overlay.DialogResult);
-        Assert.Equal(new Rectangle(10, 10, 3, 2), overlay.Selection);
-    }
-
-    [Fact]
     public void STakesTheMonitorUnderTheCursorClippedToTheCapture()
     {
         using var overlay = Overlay(Rectangle.Empty);

@@ -78,10 +78,7 @@ static class Desktop
         Raise(control, "OnMouseDown", new MouseEventArgs(button, 1, x, y, 0));
     }
 
-    public static T Field<T>(object owner, string name)
-        => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-
-    public static NotifyIcon Tray(TrayApp app) => Field<NotifyIcon>(app, "tray");
+    public static NotifyIcon Tray(TrayApp app) => (NotifyIcon)typeof(TrayApp).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app);
 
     public static void ClickMenu(TrayApp app, string text)
         => Tray(app).ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == text).PerformClick();

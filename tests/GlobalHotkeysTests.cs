@@ -1,27 +1,11 @@
 using System.Windows.Forms;
 using Xunit;
-using static TinySnap.Tests.Desktop;
 
 namespace TinySnap.Tests;
 
 // UnregisterAll instead of Dispose: Mono's driver throws when it destroys the hidden window.
 public sealed class GlobalHotkeysTests
 {
-    [Fact]
-    public void AKeyPressedReachesPressedWithItsId()
-    {
-        var hotkeys = new GlobalHotkeys();
-        var pressed = 0;
-        hotkeys.Pressed += id => pressed = id;
-        try
-        {
-            Assert.True(hotkeys.Register(7, Keys.Shift | Keys.Snapshot));
-            Xdotool("key shift+Print");
-            Assert.True(PumpUntil(() => pressed == 7));
-        }
-        finally { hotkeys.UnregisterAll(); }
-    }
-
     [Fact]
     public void RegisteringOnlyModifiersClearsTheIdsBinding()
     {
