@@ -103,8 +103,9 @@ int RegisterHotKey(Window hwnd, int id, uint32_t modifiers, uint32_t vk)
     /* Print is the only key TinySnap binds. */
     KeySym sym = vk == VK_SNAPSHOT ? XK_Print : NoSymbol;
     unsigned int mods = (modifiers & MOD_SHIFT ? ShiftMask : 0) | (modifiers & MOD_CONTROL ? ControlMask : 0) | (modifiers & MOD_ALT ? Mod1Mask : 0);
-    int first = count, min, max, per;
+    int first, min, max, per;
     if (sym == NoSymbol || !begin()) return 0;
+    first = count;
     /* The keymap may give the key more than one code, and a key press may come from any of them. */
     XDisplayKeycodes(dpy, &min, &max);
     KeySym *map = XGetKeyboardMapping(dpy, min, max - min + 1, &per);
@@ -117,13 +118,15 @@ int RegisterHotKey(Window hwnd, int id, uint32_t modifiers, uint32_t vk)
             }
     XFree(map);
     /* As on Windows, a combination already registered in this process is refused too. */
+    int taken = 0;
     for (int i = first; i < count; i++)
         for (int j = 0; j < first; j++)
-            if (hotkeys[j].code == hotkeys[i].code && hotkeys[j].mods == mods) failed = 1;
-    for (int i = first; i < count && !failed; i++) XGrabKey(dpy, hotkeys[i].code, mods, DefaultRootWindow(dpy), False, GrabModeAsync, GrabModeAsync);
-    if (succeeded() && count > first) return end(1);
-    /* The codes grabbed before a refusal are released with the rest. */
-    for (int i = first; i < count; i++) XUngrabKey(dpy, hotkeys[i].code, mods, DefaultRootWindow(dpy));
+            if (hotkeys[j].code == hotkeys[i].code && hotkeys[j].mods == mods) taken = 1;
+    for (int i = first; i < count && !taken; i++) XGrabKey(dpy, hotkeys[i].code, mods, DefaultRootWindow(dpy), False, GrabModeAsync, GrabModeAsync);
+    if (!taken && succeeded() && count > first) return end(1);
+    /* The codes grabbed before another program's refusal are released; a combination taken here
+     * stays with its owner. */
+    for (int i = first; i < count && !taken; i++) XUngrabKey(dpy, hotkeys[i].code, mods, DefaultRootWindow(dpy));
     count = first;
     return end(0);
 }
