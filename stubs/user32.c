@@ -157,9 +157,7 @@ Window GetForegroundWindow(void)
 int SetForegroundWindow(Window hwnd)
 {
     if (!begin()) return 0;
-    /* Once the window goes, the keys follow the pointer again; with no focus at all, X would
-     * deliver no keys, and the hotkeys would be dead. */
-    XSetInputFocus(dpy, hwnd, RevertToPointerRoot, CurrentTime);
+    XSetInputFocus(dpy, hwnd, RevertToParent, CurrentTime);
     return end(succeeded());
 }
 
