@@ -34,7 +34,7 @@ sealed class GlobalHotkeys : NativeWindow, IDisposable
         if (keys.HasFlag(Keys.Alt)) modifiers |= MOD_ALT;
         // The low 16 bits are the virtual-key code without modifier flags. Fails if the
         // combination is already taken.
-        if (!NativeMethods.RegisterHotKey(Handle, id, modifiers, (uint)keys & 0xFFFF)) return false;
+        if (!NativeMethods.RegisterHotKey(Handle, id, modifiers, (uint)(keys & Keys.KeyCode))) return false;
         registered.Add(id);
         return true;
     }
