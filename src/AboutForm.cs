@@ -65,6 +65,6 @@ sealed class AboutForm : Form
     /// <summary>
     /// A null font lets the label inherit the form's message-box font.
     /// </summary>
-    static Label Line(string text, Font? font = null, System.Drawing.Color? color = null, int top = 0)
+    static Label Line(string text, Font? font = null, Color? color = null, int top = 0)
         => new() { Text = text, AutoSize = true, Font = font, ForeColor = color ?? SystemColors.ControlText, Margin = new Padding(0, top, 0, 0) };
 }

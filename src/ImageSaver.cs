@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -35,7 +36,7 @@ static class ImageSaver
     {
         // Names have one-second resolution, so shots within the same second get " (2)", " (3)" and
         // so on.
-        var name = $"Screenshot {System.DateTime.Now:yyyy-MM-dd HHmmss}";
+        var name = $"Screenshot {DateTime.Now:yyyy-MM-dd HHmmss}";
         var path = Path.Combine(folder, name + extension);
         for (var i = 2; File.Exists(path); i++) path = Path.Combine(folder, $"{name} ({i}){extension}");
         return path;
@@ -62,7 +63,7 @@ static class ImageSaver
         using var stream = new MemoryStream();
         using var parameters = new EncoderParameters(1);
         // Quality clamped to 1–100: 0 becomes 1, 150 becomes 100.
-        parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)System.Math.Max(1, System.Math.Min(100, quality)));
+        parameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)Math.Max(1, Math.Min(100, quality)));
         image.Save(stream, JpegCodec, parameters);
         return stream.ToArray();
     }
